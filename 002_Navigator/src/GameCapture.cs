@@ -3,7 +3,6 @@
  * the compass band of the newest frame for the radar, and NextAsync hands over a whole frame for a
  * tip or a pin. Offsets are scaled from the 1920x1440 reference screen that Compass and Heading use.
  */
-#pragma warning disable CA1416
 using System.Runtime.InteropServices;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
