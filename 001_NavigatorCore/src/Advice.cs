@@ -19,9 +19,9 @@ public record Advice(string Tip, bool Map, List<Pin> Pins)
         try { return ParseAll(raw); }
         catch (JsonException)
         {
-            // Reads the trimmed reply token by token, so a top-level tip that comes before any
-            // malformed part is still recovered; pins and the map flag are dropped.
-            Utf8JsonReader r = new(System.Text.Encoding.UTF8.GetBytes(raw.Trim()));
+            // Reads the reply token by token from its first '{', so a top-level tip that comes before
+            // any malformed part is still recovered; pins and the map flag are dropped.
+            Utf8JsonReader r = new(System.Text.Encoding.UTF8.GetBytes(raw[raw.IndexOf('{')..]));
             while (r.Read())
                 if (r.CurrentDepth == 1 && r.TokenType == JsonTokenType.PropertyName && r.ValueTextEquals("tip")
                     && r.Read() && r.TokenType == JsonTokenType.String && !string.IsNullOrWhiteSpace(r.GetString()))
@@ -46,10 +46,11 @@ public record Advice(string Tip, bool Map, List<Pin> Pins)
             foreach (JsonElement item in array.EnumerateArray().Take(12))
             {
                 // Only the first 12 items are examined, and each is skipped unless it is an object
-                // with an allowed kind, a non-blank name and both coordinates in range.
+                // with an allowed string kind, a non-blank string name and both coordinates in range.
                 if (item.ValueKind != JsonValueKind.Object || !item.TryGetProperty("kind", out JsonElement kindValue)
-                    || kindValue.GetString() is not ("team" or "poi" or "self" or "resource")
-                    || !item.TryGetProperty("name", out JsonElement nameValue) || string.IsNullOrWhiteSpace(nameValue.GetString())
+                    || kindValue.ValueKind != JsonValueKind.String || kindValue.GetString() is not ("team" or "poi" or "self" or "resource")
+                    || !item.TryGetProperty("name", out JsonElement nameValue) || nameValue.ValueKind != JsonValueKind.String
+                    || string.IsNullOrWhiteSpace(nameValue.GetString())
                     || !Coord(item, "x", out double nx) || !Coord(item, "y", out double ny)) continue;
                 string name = nameValue.GetString()!.Trim();
                 // Names are trimmed and cut to 22 characters, and x 500 becomes 0.5.
