@@ -189,10 +189,10 @@ internal class Controller : IDisposable
             if (action == 0)
             {
                 var viewer = capture;
-                // A finished read is applied only if no reset happened since it started. It is
-                // dropped either way, so a new scan can start.
-                if (reading is { IsCompletedSuccessfully: true })
-                { if (scanEpoch == epoch) { names.Observe(observed, reading.Result, imageWidth, imageHeight); hud.Learned(names.Names); } reading = null; }
+                // A finished read is applied only if it succeeded and no reset happened since it
+                // started. It is dropped either way, so a new scan can start.
+                if (reading is { IsCompleted: true })
+                { if (reading.IsCompletedSuccessfully && scanEpoch == epoch) { names.Observe(observed, reading.Result, imageWidth, imageHeight); hud.Learned(names.Names); } reading = null; }
                 bool scan = reading == null && now >= nextScan; if (scan) nextScan = now + 1400;
                 // Scans start at most every 1.4 seconds and never while a read is outstanding.
                 // Scan is passed to Sample only on those ticks.
