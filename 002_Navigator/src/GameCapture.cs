@@ -4,9 +4,9 @@
  * tip or a pin. Offsets are scaled from the 1920x1440 reference screen that Compass and Heading use.
  */
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.WindowsRuntime;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Runtime.InteropServices.WindowsRuntime;
 using Navigator.Core;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;

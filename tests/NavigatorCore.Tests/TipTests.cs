@@ -72,7 +72,8 @@ public class TipTests
     {
         var advice = Advice.Parse("""
             {"tip":"t","pins":[{"kind":"enemy","name":"A","x":1,"y":1},{"kind":"poi","name":"B","x":1001,"y":1},
-            {"kind":"poi","name":"C","x":1},{"kind":"poi","name":" ","x":1,"y":1},"D",{"kind":1,"name":"F","x":1,"y":1},{"kind":"poi","name":{},"x":1,"y":1},{"kind":"resource","name":"E","x":0,"y":1000}]}
+            {"kind":"poi","name":"C","x":1},{"kind":"poi","name":" ","x":1,"y":1},"D",
+            {"kind":1,"name":"F","x":1,"y":1},{"kind":"poi","name":{},"x":1,"y":1},{"kind":"resource","name":"E","x":0,"y":1000}]}
             """);
         Assert.Equal([new Pin("resource", "E", 0, 1)], advice.Pins);
     }
