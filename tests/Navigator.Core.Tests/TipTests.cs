@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace NavigatorCore.Tests;
+namespace Navigator.Core.Tests;
 
 public class TipTests
 {

@@ -1,4 +1,4 @@
-namespace NavigatorCore.Tests;
+namespace Navigator.Core.Tests;
 
 public class NameTrackerTests
 {
