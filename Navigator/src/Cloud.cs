@@ -5,15 +5,10 @@
  */
 using System;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Interop;
 using Navigator.Core;
 namespace Navigator;
 public static class Cloud
@@ -26,10 +21,10 @@ public static class Cloud
     public static async Task<Advice> Analyze(Settings options, Frame frame, CancellationToken ct)
     {
         Vendor vendor = options.Provider;
-        using var req = Navigator.Core.Vision.Create(vendor, options.Key, frame.Jpeg(), options.English);
+        using var req = Vision.Create(vendor, options.Key, frame.Jpeg(), options.English);
         using var response = await Client.SendAsync(req, ct); response.EnsureSuccessStatusCode();
-        Vendor used = vendor; string content = await response.Content.ReadAsStringAsync(ct);
-        var (body, usage) = Navigator.Core.Vision.Read(used, content);
+        string content = await response.Content.ReadAsStringAsync(ct);
+        var (body, usage) = Vision.Read(vendor, content);
         // Usage is logged before parsing, so it is recorded even when the advice fails to parse.
         Settings.Meter(usage);
         return Advice.Parse(body);

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Net.Http;
 using Navigator.Core;
 namespace Navigator;
 public class Settings

@@ -10,10 +10,6 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using WinRT;
-using ID3D11Texture2D = Vortice.Direct3D11.ID3D11Texture2D;
-using ID3D11Device = Vortice.Direct3D11.ID3D11Device;
-using ID3D11DeviceContext = Vortice.Direct3D11.ID3D11DeviceContext;
-using ID3D11Resource = Vortice.Direct3D11.ID3D11Resource;
 using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace Navigator;
