@@ -2,7 +2,6 @@
  * Recognizes text in a bitmap with the Windows OCR engine and returns each single-word line as a
  * Plate of its text, box centre and box height, or an empty list on any failure.
  */
-#pragma warning disable CA1416
 using Navigator.Core;
 using System.Collections.Generic;
 using System.Threading.Tasks;
