@@ -114,7 +114,7 @@ public static class Compass
 
         for (int x = -S(Extent - 5); x < S(Extent - 5); x++)
         {
-            if (At(x, S(45)) != "red" || At(x, S(37)) != "red" || At(x, S(53)) != "red"
+            if (At(x, S(RowOff)) != "red" || At(x, S(37)) != "red" || At(x, S(53)) != "red"
                 || At(x - S(10), S(29)) != "red" || At(x + S(10), S(29)) != "red" || !Diamond(x, "red")) continue;
             double degrees = x / scale * .375;
             // Adds a red only if no red already lies within 5 degrees.
