@@ -12,13 +12,13 @@ public sealed class Tracker{
  static double Wrap(double d)=>(d%360+540)%360-180;
  public List<Track>Update(List<Bearing>visible,double? heading,long now){if(heading is not null)lastHeading=heading;var result=new List<Track>();
   foreach(var m in visible.Where(m=>m.Color=="quest"))result.Add(new(m.Color,m.Degrees,null,0));
-  foreach(var g in visible.Where(m=>m.Color!="quest").GroupBy(m=>m.Color)){var old=last.GetValueOrDefault(g.Key,new());var now2=new List<Track>();
+  foreach(var g in visible.Where(m=>m.Color!="quest").GroupBy(m=>m.Color)){var old=last.GetValueOrDefault(g.Key,new());var tracks=new List<Track>();
    foreach(var m in g){var d=m.Degrees;double? wd=heading is null?null:(heading.Value+m.Degrees+360)%360;
     // Only a lone marker seen again within 220 time units is smoothed, blending 46% prediction
     // with 54% reading when they differ by under 6°.
     if(old.Count==1&&g.Count()==1&&now-old[0].Age<220){var prev=old[0];var pred=prev.World is null||heading is null?prev.Degrees:Wrap(prev.World.Value-heading.Value);if(Math.Abs(pred-d)<6)d=pred*.46+d*.54;if(wd is not null)wd=(heading+d+360)%360;}
-    now2.Add(new(m.Color,d,wd,now));}
-   last[g.Key]=now2;
+    tracks.Add(new(m.Color,d,wd,now));}
+   last[g.Key]=tracks;
   }
   // Colors missing from this call stay in last and are reported with growing Age; only Clear drops
   // them.

@@ -18,13 +18,13 @@ internal sealed class Scope : System.Windows.FrameworkElement
     /// <summary>
     /// Brushes are frozen so the static instances can be shared and never change.
     /// </summary>
-    static SolidColorBrush Ink(string hex) { var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); b.Freeze(); return b; }
-    static readonly Brush Mint = Ink("#9FF6DD"), Muted = Ink("#C5DDE1"), Night = Ink("#E4102A34");
-    static readonly Pen Ring = new(Ink("#566999A4"), .9), Edge = new(Ink("#9873B7BC"), 1), Axis = new(Ink("#4864A4A9"), .8);
+    static SolidColorBrush ColorOf(string hex) { var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); b.Freeze(); return b; }
+    static readonly Brush Mint = ColorOf("#9FF6DD"), Muted = ColorOf("#C5DDE1"), Night = ColorOf("#E4102A34");
+    static readonly Pen Ring = new(ColorOf("#566999A4"), .9), Edge = new(ColorOf("#9873B7BC"), 1), Axis = new(ColorOf("#4864A4A9"), .8);
     static readonly Geometry Pointer = Geometry.Parse("M0,-12 L9,10 L0,6 L-9,10 Z"), Sector = Geometry.Parse("M0,0 L-46,-77 A89,89 0 0 1 46,-77 Z");
     static readonly Brush Beam = new LinearGradientBrush(Color.FromArgb(7, 125, 237, 213), Color.FromArgb(95, 125, 237, 213), 90);
     static readonly Brush Lake = new RadialGradientBrush(Color.FromArgb(35, 63, 138, 146), Color.FromArgb(85, 1, 20, 30));
-    static readonly Dictionary<string, SolidColorBrush> Palette = Hud.Colors.ToDictionary(k => k.Key, k => Ink(k.Value));
+    static readonly Dictionary<string, SolidColorBrush> Palette = Hud.Colors.ToDictionary(k => k.Key, k => ColorOf(k.Value));
     List<Track> points = [];
     Func<Track, string> label = _ => "";
     public void Refresh(List<Track> values, Func<Track, string> names) { points = values; label = names; InvalidateVisual(); }
@@ -35,8 +35,8 @@ internal sealed class Scope : System.Windows.FrameworkElement
         // At(π/2, 68) lands 68 pixels right of center.
         Point At(double a, double radius) => new(center.X + Math.Sin(a) * radius, center.Y - Math.Cos(a) * radius);
         double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        FormattedText Text(string en, Brush brush, double size) =>
-            new(en, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Font, size, brush, dpi);
+        FormattedText Text(string text, Brush brush, double size) =>
+            new(text, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Font, size, brush, dpi);
         dc.DrawEllipse(Lake, Edge, center, 90, 90);
         dc.DrawLine(Axis, At(0, 89), At(Math.PI, 89)); dc.DrawLine(Axis, At(Math.PI / 2, 89), At(-Math.PI / 2, 89));
         // Sixty ticks, one every 6 degrees. Every fifth tick is longer, reaching from 79 instead

@@ -25,14 +25,14 @@ internal sealed class StripReader : IDisposable
     /// <summary>
     /// Copies a screen strip from the GPU and keeps it staged for CPU reads.
     /// </summary>
-    public StripReader(IntPtr source, IntPtr ctx)
+    public StripReader(IntPtr devicePointer, IntPtr contextPointer)
     {
         // The wrappers built below release their pointers when disposed, so a reference is added
         // first to keep the caller's own references valid.
-        Marshal.AddRef(source);
-        Marshal.AddRef(ctx);
-        device = new ID3D11Device(source);
-        context = new ID3D11DeviceContext(ctx);
+        Marshal.AddRef(devicePointer);
+        Marshal.AddRef(contextPointer);
+        device = new ID3D11Device(devicePointer);
+        context = new ID3D11DeviceContext(contextPointer);
     }
 
     public byte[] Copy(IDirect3DSurface surface, int screenWidth, double scale, out int stride)
@@ -51,7 +51,7 @@ internal sealed class StripReader : IDisposable
         }
 
         var id = typeof(ID3D11Texture2D).GUID;
-        using var texture = new ID3D11Texture2D(surface.As<IAccess>().GetInterface(ref id));
+        using var texture = new ID3D11Texture2D(surface.As<IDirect3DDxgiInterfaceAccess>().GetInterface(ref id));
         // Centres the band; with a 1920-wide screen and w = 1290, x = 315.
         int x = (screenWidth - w) / 2;
         context.CopySubresourceRegion(staging, 0, 0, 0, 0, texture, 0, new Box(x, 0, 0, x + w, h, 1));
@@ -79,7 +79,7 @@ internal sealed class StripReader : IDisposable
     }
 
     [ComImport, Guid("A9B3D012-3DF2-4EE3-B8D1-8695F457D3C1"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IAccess
+    private interface IDirect3DDxgiInterfaceAccess
     {
         IntPtr GetInterface(ref Guid id);
     }
