@@ -23,7 +23,7 @@ public class Settings
     public bool Speech { get; set; }
     public bool English { get; set; }
     public bool Right { get; set; }
-    // Learned marker names keyed by color name ("red", "blue", "green").
+    // Marker names entered in the settings dialog, keyed by color name ("red", "blue", "green").
     public Dictionary<string, string> Names { get; set; } = [];
     static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PermafrostNavigator");
     static readonly string FileName = Path.Combine(Folder, "settings.dpapi");
